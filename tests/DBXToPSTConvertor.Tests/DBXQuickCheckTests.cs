@@ -24,13 +24,9 @@ namespace DBXToPSTConvertor.Tests
         private string WriteDbx(int size, uint magic = Magic, uint at228 = 0, uint at196 = 0, int blockAt = 0, uint blockSelf = 0)
         {
             byte[] data = new byte[size];
-            if (size >= 4)
-                BitConverter.GetBytes(magic).CopyTo(data, 0);
-            if (size >= 232)
-            {
-                BitConverter.GetBytes(at228).CopyTo(data, 228);
-                BitConverter.GetBytes(at196).CopyTo(data, 196);
-            }
+            BitConverter.GetBytes(magic).CopyTo(data, 0);
+            BitConverter.GetBytes(at228).CopyTo(data, 228);
+            BitConverter.GetBytes(at196).CopyTo(data, 196);
             if (blockAt > 0)
                 BitConverter.GetBytes(blockSelf).CopyTo(data, blockAt);
             string path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".dbx");
