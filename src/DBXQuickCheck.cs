@@ -183,11 +183,11 @@ namespace DBXToPSTConvertor
                     // a pointer with the high bit set is never negative and is rejected by the
                     // length check that follows.
                     long indexPtr = BitConverter.ToUInt32(header, 228);
-                    long offset192 = BitConverter.ToUInt32(header, 196);
+                    long fallbackIndexPtr = BitConverter.ToUInt32(header, 196);
                     // The pointer at 228 wins whenever it is nonzero; the word at 196 is used only
                     // as a fallback, and the header is judged missing an index only when both are
                     // zero.
-                    long chainStart = indexPtr != 0 ? indexPtr : offset192;
+                    long chainStart = indexPtr != 0 ? indexPtr : fallbackIndexPtr;
                     if (chainStart == 0)
                     {
                         result.IndexOk = false;
